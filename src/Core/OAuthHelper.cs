@@ -1,0 +1,128 @@
+using System;
+using System.Diagnostics;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
+using System.Web;
+using System.Windows.Forms;
+
+namespace Core
+{
+    public static class OAuthHelper
+    {
+        /// <summary>
+        /// Implicit-grant flow: the token comes back in the URL fragment, which the browser never
+        /// sends, so two requests are served. Returns null after showing an error box.
+        /// </summary>
+        public static async Task<string> PerformOAuthFlowAsync(string clientId, string[] scopes, string redirectUri, string authUrlBase, bool openBrowser = true)
+        {
+            var state = Guid.NewGuid().ToString();
+            var scopeStr = string.Join(" ", scopes);
+
+            string authUrl = $"{authUrlBase}?" +
+                             $"client_id={clientId}&redirect_uri={Uri.EscapeDataString(redirectUri)}&response_type=token" +
+                             $"&scope={Uri.EscapeDataString(scopeStr)}&state={state}&force_verify=true";
+
+            if (openBrowser)
+                Process.Start(new ProcessStartInfo(authUrl) { UseShellExecute = true });
+
+            HttpListener listener = null;
+            try
+            {
+                listener = new HttpListener();
+                // HttpListener needs the prefix to end in "/" or Add throws.
+                listener.Prefixes.Add(redirectUri);
+                listener.Start();
+
+                var context = await listener.GetContextAsync();
+                var response = context.Response;
+
+                // Schritt 1: Seite mit JS, die den Hash liest
+                string hashPageContent = @"
+<html><body>
+<script>
+    if (window.location.hash) {
+        const query = window.location.hash.substring(1);
+        const newUrl = window.location.pathname + '?' + query;
+        window.location.replace(newUrl);
+    }
+</script>
+Bitte warten...
+</body></html>";
+
+                var buffer = Encoding.UTF8.GetBytes(hashPageContent);
+                response.ContentLength64 = buffer.Length;
+                await response.OutputStream.WriteAsync(buffer, 0, buffer.Length);
+                // Page rewrites the fragment into a query and reloads, producing the second
+                // request read next.
+                response.OutputStream.Close();
+
+                // Schritt 2: Jetzt den neuen Request mit Query-String abfangen
+                var context2 = await listener.GetContextAsync();
+                var query2 = HttpUtility.ParseQueryString(context2.Request.Url.Query.TrimStart('?'));
+                var token = query2["access_token"];
+                var returnedState = query2["state"];
+
+                var response2 = context2.Response;
+                string successHtml = "<html><body>Login abgeschlossen. Du kannst dieses Fenster schließen.</body></html>";
+                var buffer2 = Encoding.UTF8.GetBytes(successHtml);
+                response2.ContentLength64 = buffer2.Length;
+                await response2.OutputStream.WriteAsync(buffer2, 0, buffer2.Length);
+                response2.OutputStream.Close();
+
+                // State is checked only after the reply is sent, so the user sees success even on
+                // mismatch.
+                if (!string.Equals(state, returnedState, StringComparison.Ordinal))
+                    throw new Exception("Ungültiger State im OAuth Flow.");
+
+                return token;
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Fehler beim Login: " + ex.Message, "OAuth Fehler", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return null;
+            }
+            finally
+            {
+                // Stopping frees the redirect port for the next login attempt.
+                if (listener?.IsListening == true)
+                    listener.Stop();
+            }
+        }
+
+        // Für Spotify: Authorization Code + State
+        public static async Task<string> PerformSpotifyOAuthFlowAsync(string clientId, string redirectUri, string[] scope)
+        {
+            var state = Guid.NewGuid().ToString();
+            var authUrl = $"https://accounts.spotify.com/authorize?client_id={clientId}&response_type=code" +
+                          $"&redirect_uri={HttpUtility.UrlEncode(redirectUri)}&scope={HttpUtility.UrlEncode(string.Join(" ", scope))}&state={state}";
+
+            Process.Start(new ProcessStartInfo { FileName = authUrl, UseShellExecute = true });
+
+            var listener = new HttpListener();
+            listener.Prefixes.Add(redirectUri);
+            // No try/finally here: if anything throws before Stop, the listener keeps the port.
+            listener.Start();
+
+            var context = await listener.GetContextAsync();
+            var req = context.Request;
+
+            var code = HttpUtility.ParseQueryString(req.Url.Query).Get("code");
+            var returnedState = HttpUtility.ParseQueryString(req.Url.Query).Get("state");
+
+            var resp = context.Response;
+            string responseString = "<html><body>Login abgeschlossen. Du kannst dieses Fenster schließen.</body></html>";
+            var buffer = Encoding.UTF8.GetBytes(responseString);
+            resp.ContentLength64 = buffer.Length;
+            await resp.OutputStream.WriteAsync(buffer, 0, buffer.Length);
+            resp.OutputStream.Close();
+            listener.Stop();
+
+            // A missing code, e.g. when the user denies access, also fails here.
+            if (state != returnedState || string.IsNullOrEmpty(code))
+                throw new Exception("Ungültiger State oder fehlender Code im OAuth Flow.");
+
+            return code;
+        }
+    }
+}
