@@ -35,7 +35,7 @@ namespace API
         /// </summary>
         public static async Task<string> CreatePredictionAsync(App.PredictionTemplate template, string accessToken, string clientId, string broadcasterId)
         {
-            var url = "https://api.twitch.tv/helix/predictions";
+            var url = currentConfig.TwitchApiUrl + "/predictions";
             var outcomes = new List<Dictionary<string, string>>();
             foreach (var outcome in template.Outcomes)
             {
@@ -112,7 +112,7 @@ namespace API
         /// </summary>
         private static async Task PatchPredictionStatus(string predictionId, string accessToken, string clientId, string broadcasterId, string status, string winningOutcomeId = null)
         {
-            var url = "https://api.twitch.tv/helix/predictions";
+            var url = currentConfig.TwitchApiUrl + "/predictions";
             var payload = new Dictionary<string, object>
             {
                 { "broadcaster_id", broadcasterId },

@@ -95,7 +95,7 @@ namespace App
             // ---- Template UI Row (anhängen) ----
             var lblTemplate = new Label { Text = "Template:", Left = 10, Top = 480, Width = 70 };
             cmbTemplates = new ComboBox { Left = 80, Top = 476, Width = 220, DropDownStyle = ComboBoxStyle.DropDownList };
-            txtTemplateName = new TextBox { Left = 310, Top = 476, Width = 180, PlaceholderText = "Neuer Template-Name" };
+            txtTemplateName = new TextBox { Left = 310, Top = 476, Width = 180 };
 
             btnSaveTemplate = new Button { Left = 500, Top = 474, Width = 90,  Text = "Speichern" };
             btnLoadTemplate = new Button { Left = 595, Top = 474, Width = 90,  Text = "Laden" };

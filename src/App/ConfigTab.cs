@@ -23,8 +23,9 @@ namespace App
         public string botlogin;
         public string streamerlogin;
         private Label lblBotStatus;
-        private Button btnBotLogin;
+        public Button btnBotLogin;
         public ViewerQueueTab viewerqueueTab;
+        public CalendarTab calendarTab;
         public HttpOverlayServer _overlayServer;
         private const string CurrentVersion = "0.0.8";
 
@@ -129,7 +130,7 @@ namespace App
                 {
                     // A new HttpClient per click is disposed when the handler ends.
                     using var client = new HttpClient();
-                    string json = await client.GetStringAsync("https://bot-updates.example/twitchbot/bot_info.json");
+                    string json = await client.GetStringAsync(currentConfig.UpdateInfoUrl);
 
                     // Case-insensitive matching lets "version"/"updateUrl" keys in the JSON bind
                     // to the PascalCase properties.
@@ -296,6 +297,7 @@ namespace App
                     SpotifyHandler.Init(chatClient, streamerlogin);
                     CommandHandler.Init(chatClient, streamerlogin, viewerqueueTab);
                     AutoMessagesTab.Init(chatClient, streamerlogin);
+                    calendarTab.Init(chatClient, streamerlogin);
                 }
                 else
                 {

@@ -21,7 +21,7 @@ namespace App
         private CheckBox chkEnableSr;
         /// <summary>
         /// Static so other code can read the request switch without a reference to this tab. It
-        /// starts true until the checkbox changes it; the saved config value is only copied in on a
+        /// takes the saved config value when the checkbox is set up, and the box's value on a
         /// change.
         /// </summary>
         public static bool SrEnabled { get; private set; } = true;
@@ -93,7 +93,7 @@ private AppConfig currentConfig = Core.ConfigManager.Load();
             };
             // Setting Checked here, before the handler is attached, avoids an immediate save of
             // the just-loaded config.
-            chkEnableSr.Checked = currentConfig.SrEnabled; 
+            chkEnableSr.Checked = SrEnabled = currentConfig.SrEnabled;
 
             chkEnableSr.CheckedChanged += (s, e) =>
             {

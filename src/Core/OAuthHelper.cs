@@ -14,24 +14,23 @@ namespace Core
         /// Implicit-grant flow: the token comes back in the URL fragment, which the browser never
         /// sends, so two requests are served. Returns null after showing an error box.
         /// </summary>
-        public static async Task<string> PerformOAuthFlowAsync(string clientId, string[] scopes, string redirectUri, string authUrlBase, bool openBrowser = true)
+        public static async Task<string> PerformOAuthFlowAsync(string clientId, string[] scopes, string redirect, string authorizeUrl = "https://id.twitch.tv/oauth2/authorize", bool forceVerify = true)
         {
             var state = Guid.NewGuid().ToString();
             var scopeStr = string.Join(" ", scopes);
 
-            string authUrl = $"{authUrlBase}?" +
-                             $"client_id={clientId}&redirect_uri={Uri.EscapeDataString(redirectUri)}&response_type=token" +
-                             $"&scope={Uri.EscapeDataString(scopeStr)}&state={state}&force_verify=true";
+            string authUrl = $"{authorizeUrl}?" +
+                             $"client_id={clientId}&redirect_uri={Uri.EscapeDataString(redirect)}&response_type=token" +
+                             $"&scope={Uri.EscapeDataString(scopeStr)}&state={state}&force_verify={(forceVerify ? "true" : "false")}";
 
-            if (openBrowser)
-                Process.Start(new ProcessStartInfo(authUrl) { UseShellExecute = true });
+            OpenBrowser(authUrl);
 
             HttpListener listener = null;
             try
             {
                 listener = new HttpListener();
                 // HttpListener needs the prefix to end in "/" or Add throws.
-                listener.Prefixes.Add(redirectUri);
+                listener.Prefixes.Add(redirect);
                 listener.Start();
 
                 var context = await listener.GetContextAsync();
@@ -90,6 +89,16 @@ Bitte warten...
             }
         }
 
+        /// <summary>
+        /// Opens the URL in the default browser. Mono's shell execute finds xdg-open but never
+        /// runs it for a URL, so there the URL is handed to xdg-open directly.
+        /// </summary>
+        private static void OpenBrowser(string url)
+        {
+            try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+            catch (System.ComponentModel.Win32Exception) { Process.Start("xdg-open", "\"" + url + "\""); }
+        }
+
         // Für Spotify: Authorization Code + State
         public static async Task<string> PerformSpotifyOAuthFlowAsync(string clientId, string redirectUri, string[] scope)
         {
@@ -97,7 +106,7 @@ Bitte warten...
             var authUrl = $"https://accounts.spotify.com/authorize?client_id={clientId}&response_type=code" +
                           $"&redirect_uri={HttpUtility.UrlEncode(redirectUri)}&scope={HttpUtility.UrlEncode(string.Join(" ", scope))}&state={state}";
 
-            Process.Start(new ProcessStartInfo { FileName = authUrl, UseShellExecute = true });
+            OpenBrowser(authUrl);
 
             var listener = new HttpListener();
             listener.Prefixes.Add(redirectUri);

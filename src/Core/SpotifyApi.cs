@@ -28,7 +28,7 @@ namespace Core
 
             // The query is escaped so spaces, "&" or "#" stay inside the q parameter instead of
             // breaking the URL.
-            var url = $"https://api.spotify.com/v1/search?q={Uri.EscapeDataString(query)}&type=track&limit=1";
+            var url = $"{ConfigManager.Load().SpotifyApiUrl}/search?q={Uri.EscapeDataString(query)}&type=track&limit=1";
             var resp = await client.GetAsync(url);
             if (!resp.IsSuccessStatusCode) return null;
 

@@ -44,7 +44,8 @@ namespace Core
             try
             {
                 client = new TcpClient();
-                await client.ConnectAsync("irc.chat.twitch.tv", 6667);
+                var config = ConfigManager.Load();
+                await client.ConnectAsync(config.ChatServerHost, config.ChatServerPort);
                 var stream = client.GetStream();
                 reader = new StreamReader(stream);
                 // IRC lines must end in CRLF, and AutoFlush sends each command at once instead of

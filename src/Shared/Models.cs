@@ -22,6 +22,13 @@ namespace Shared
         public bool SrEnabled { get; set; } = true;
         public string SrMinUserlevel { get; set; } = "Everyone";
         public bool QueueEnabled { get; set; }
+        public string ChatServerHost { get; set; } = "irc.chat.twitch.tv";
+        public int ChatServerPort { get; set; } = 6667;
+        public string TwitchApiUrl { get; set; } = "https://api.twitch.tv/helix";
+        public string TwitchAuthUrl { get; set; } = "https://id.twitch.tv/oauth2";
+        public string SpotifyAccountsUrl { get; set; } = "https://accounts.spotify.com";
+        public string SpotifyApiUrl { get; set; } = "https://api.spotify.com/v1";
+        public string UpdateInfoUrl { get; set; } = "https://bot-updates.example/twitchbot/bot_info.json";
     }
 
     public class CommandDefinition
