@@ -253,7 +253,7 @@ namespace App
                         string response = await CommandHandler.HandleCommandAsync(username, message, channel, bottoken, currentConfig.BotClientId, currentConfig.StreamerClientId, streamertoken);
                         // Only replies starting with "❌" are sent from here; other responses are
                         // not sent by this handler.
-                        if (!string.IsNullOrWhiteSpace(response) && response.StartsWith("❌"))
+                        if (!string.IsNullOrWhiteSpace(response) && response.StartsWith("❌", StringComparison.Ordinal))
                             await chatClient.SendChatMessage(channel, response);
                     };
                     chatClient.OnMessageReceived += messageHandler;
