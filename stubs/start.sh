@@ -21,5 +21,5 @@ for key, value in dict(BotClientId="bot-client", StreamerClientId="streamer-clie
 json.dump(config, open(path, "w"), indent=2)
 PY
 cd "$out"
-export PATH="$here:$PATH" MONO_IOMAP=all
+export PATH="$here:$PATH"
 if [ -n "${DISPLAY:-}" ]; then mono Bot.exe; else xvfb-run -a mono Bot.exe; fi

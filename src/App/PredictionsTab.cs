@@ -30,8 +30,8 @@ namespace App
         public PredictionsTab(ConfigTab configTab)
         {
             this.configTab = configTab;
-            predictionTemplates = Load<PredictionTemplate>(PredictionFile);
-            pollTemplates = Load<PollTemplate>(PollFile);
+            predictionTemplates = LoadTemplates<PredictionTemplate>(PredictionFile);
+            pollTemplates = LoadTemplates<PollTemplate>(PollFile);
             InitializeUI();
         }
 
@@ -142,7 +142,7 @@ namespace App
                 Save(PollFile, pollTemplates, existing, editor.Template);
         }
 
-        private static List<T> Load<T>(string file)
+        private static List<T> LoadTemplates<T>(string file)
             => File.Exists(file) ? JsonSerializer.Deserialize<List<T>>(File.ReadAllText(file)) ?? new() : new();
 
         // Replaces existing by updated, or appends updated when existing isn't in the list.

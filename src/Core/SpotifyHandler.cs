@@ -67,7 +67,6 @@ namespace Core
 
         public static async Task<bool> AuthenticateAsync(string clientId, string clientSecret, string redirectUri)
         {
-            uiContext ??= SynchronizationContext.Current;
             try
             {
                 var code = await OAuthHelper.PerformSpotifyOAuthFlowAsync(clientId, redirectUri, Scopes);
