@@ -57,7 +57,7 @@ namespace App
             txtReminderText = new TextBox { Top = 160, Left = 150, Width = 230, Text = ev.ReminderText };
 
             // Whole days relative to the event, e.g. "-1, 0" reminds the day before and on the day.
-            var lblOffsets = new Label { Text = "Erinnerungstage (z.B. -1, 0):", Top = 195, Left = 10, Width = 140 };
+            var lblOffsets = new Label { Text = "Tage (z.B. -1, 0):", Top = 195, Left = 10, Width = 140 };
             txtReminderOffsets = new TextBox { Top = 195, Left = 150, Width = 230, Text = string.Join(", ", ev.ReminderOffsets) };
 
             var lblInterval = new Label { Text = "Alle X Minuten:", Top = 230, Left = 10, Width = 140 };

@@ -39,7 +39,7 @@ namespace App
         {
             Dock = DockStyle.Fill;
 
-            var lblPredictions = new Label { Text = "Prediction-Templates:", Top = 10, Left = 10, Width = 200 };
+            var lblPredictions = new Label { Text = "Prediction-Templates:", Top = 10, Left = 10, Width = 200, Height = 18 };
             lstPredictions = new ListBox { Top = 30, Left = 10, Width = 300, Height = 250, DisplayMember = "Name" };
             var btnNew = new Button { Text = "Neu", Top = 290, Left = 10, Width = 95 };
             var btnEdit = new Button { Text = "Bearbeiten", Top = 290, Left = 110, Width = 95 };
@@ -77,7 +77,7 @@ namespace App
                 await TwitchPredictionApi.ResolvePredictionAsync(predictionId, TwitchPredictionApi.ActiveOutcomes[outcome], configTab.streamertoken, ClientId, broadcasterId);
             };
 
-            var lblPolls = new Label { Text = "Umfrage-Templates:", Top = 10, Left = 340, Width = 200 };
+            var lblPolls = new Label { Text = "Umfrage-Templates:", Top = 10, Left = 340, Width = 200, Height = 18 };
             lstPolls = new ListBox { Top = 30, Left = 340, Width = 300, Height = 250, DisplayMember = "Name" };
             var btnNewPoll = new Button { Text = "Neu", Top = 290, Left = 340, Width = 95 };
             var btnEditPoll = new Button { Text = "Bearbeiten", Top = 290, Left = 440, Width = 95 };
