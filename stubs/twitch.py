@@ -165,13 +165,18 @@ class Api(BaseHTTPRequestHandler):
                               "token_type": "bearer"})
         self.reply(302, headers={"Location": redirect + "#" + fragment})
 
-    def do_POST(self):
+    def prediction_call(self):
+        """The caller's token and the request body for /helix/predictions, else None."""
         if urlparse(self.path).path != "/helix/predictions":
             return self.error(404, "Not Found")
         token = self.caller()
-        if not token:
+        return (token, self.body()) if token else None
+
+    def do_POST(self):
+        call = self.prediction_call()
+        if not call:
             return
-        b = self.body()
+        token, b = call
         if b.get("broadcaster_id") != user_id(token["login"]):
             return self.error(403, "The broadcaster_id must match the user in the OAuth token")
         outcomes = b.get("outcomes") or []
@@ -189,12 +194,10 @@ class Api(BaseHTTPRequestHandler):
         self.reply(200, {"data": [prediction]})
 
     def do_PATCH(self):
-        if urlparse(self.path).path != "/helix/predictions":
-            return self.error(404, "Not Found")
-        token = self.caller()
-        if not token:
+        call = self.prediction_call()
+        if not call:
             return
-        b = self.body()
+        b = call[1]
         with lock:
             found = [p for p in predictions if p["id"] == b.get("id") and p["broadcaster_id"] == b.get("broadcaster_id")]
             if not found:
