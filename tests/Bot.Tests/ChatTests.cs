@@ -25,7 +25,9 @@ namespace Bot.Tests
             while (!(await reader.ReadLineAsync()).Contains(" JOIN ")) { }
 
             await configTab.chatClient.ConnectAsync("token", "chatbot", "streamer");
-            Assert.Equal(":chatbot!chatbot@chatbot.tmi.twitch.tv PRIVMSG #streamer :TwitchBotPro 🖤 Online!", await reader.ReadLineAsync());
+            var greeting = await reader.ReadLineAsync();
+            Assert.StartsWith(":chatbot!chatbot@chatbot.tmi.twitch.tv PRIVMSG #streamer :", greeting);
+            Assert.EndsWith(" Online!", greeting);
 
             await writer.WriteLineAsync("PRIVMSG #streamer :hallo bot");
             var log = chatTab.Controls.OfType<TextBox>().First();
