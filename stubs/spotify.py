@@ -53,6 +53,7 @@ class Api(BaseHTTPRequestHandler):
         if body is not None:
             self.send_header("Content-Type", "application/json")
         self.send_header("Content-Length", str(len(payload)))
+        self.send_header("Connection", "close")  # Mono would reuse an HTTP/1.0 connection
         self.end_headers()
         self.wfile.write(payload)
 

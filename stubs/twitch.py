@@ -99,6 +99,7 @@ class Api(BaseHTTPRequestHandler):
             self.send_header(k, v)
         self.send_header("Content-Type", "application/json")
         self.send_header("Content-Length", str(len(payload)))
+        self.send_header("Connection", "close")  # Mono would reuse an HTTP/1.0 connection
         self.end_headers()
         self.wfile.write(payload)
 
