@@ -262,7 +262,7 @@ tick(); setInterval(tick, 5000); progressLoop();
 </html>";
 
     private readonly HttpListener _listener = new();
-    private readonly CancellationTokenSource _cts = new();
+    private CancellationTokenSource _cts = new();
     public int Port { get; }
     public bool IsRunning => _listener.IsListening;
 
@@ -278,6 +278,8 @@ tick(); setInterval(tick, 5000); progressLoop();
         // Guard makes Start idempotent; a second call would otherwise start a second accept loop
         // on the same listener.
         if (IsRunning) return;
+        // Stop leaves the token source cancelled, so a restart needs a fresh one.
+        if (_cts.IsCancellationRequested) _cts = new CancellationTokenSource();
         _listener.Start();
         // The loop runs detached; Start returns as soon as the listener is bound.
         _ = Task.Run(() => LoopAsync(_cts.Token));
@@ -427,5 +429,10 @@ tick(); setInterval(tick, 5000); progressLoop();
         await res.OutputStream.WriteAsync(bytes, 0, bytes.Length);
         res.Close();
     }
-    public void Dispose() => Stop();
+    public void Dispose()
+    {
+        Stop();
+        _listener.Close();
+        _cts.Dispose();
+    }
 }

@@ -12,7 +12,7 @@ public class TimeSpanUpDown : UserControl
     private readonly Button btnUp, btnDown, btnReset;
     /// <summary>
     /// parts is the source of truth for Value; hours are kept in 0-23 and minutes and seconds in
-    /// 0-59, while days have no upper bound.
+    /// 0-59, while days stop at 99, the most the two-digit mask shows.
     /// </summary>
     private int[] parts = new int[4]; // tage, stunden, minuten, sekunden
     private int currentBlock = 0; // Positionsindex: 0-3
@@ -212,7 +212,9 @@ public class TimeSpanUpDown : UserControl
                     }
                     break;
                 case 0: // Tage
-                    parts[0]++;
+                    // Like the borrow at zero below, the carry has already wrapped the lower blocks.
+                    if (parts[0] < 99)
+                        parts[0]++;
                     break;
             }
         }
@@ -272,9 +274,9 @@ public class TimeSpanUpDown : UserControl
 
     public void SetValue(TimeSpan value)
     {
-        // Only whole seconds are kept; Milliseconds are dropped. Negative spans would produce
-        // negative parts.
-        parts[0] = value.Days;
+        // Only whole seconds are kept and days stop at 99; Milliseconds are dropped. Negative
+        // spans would produce negative parts.
+        parts[0] = Math.Min(value.Days, 99);
         parts[1] = value.Hours;
         parts[2] = value.Minutes;
         parts[3] = value.Seconds;

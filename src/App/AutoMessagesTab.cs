@@ -96,8 +96,9 @@ namespace App
             {
                 // A file containing "null" yields an empty list instead of null.
                 messages = JsonSerializer.Deserialize<List<AutoMessage>>(File.ReadAllText("automessages.json")) ?? new();
+                // The grid holds the stored time with its date, since Save reads it back from there.
                 foreach (var msg in messages)
-                    dgvMessages.Rows.Add(msg.Name, msg.Message, msg.TimePeriod, DateTime.Now.ToString("HH:mm:ss"), msg.Active);
+                    dgvMessages.Rows.Add(msg.Name, msg.Message, msg.TimePeriod, msg.LastSent == DateTime.MinValue ? "" : msg.LastSent.ToString("G"), msg.Active);
             }
         }
 
@@ -153,7 +154,8 @@ namespace App
 
         private async Task CheckAndSendMessages()
         {
-            foreach (var msg in messages)
+            // A copy, since Save may refill the shared list while a send is awaited.
+            foreach (var msg in messages.ToArray())
             {
                 if (!msg.Active) continue;
                 var now = DateTime.Now;
@@ -175,16 +177,16 @@ namespace App
                             // gets the new time.
                             if (row.Cells["Name"].Value?.ToString() == msg.Name)
                             {
-                                row.Cells["LastSent"].Value = msg.LastSent.ToString("HH:mm:ss");
+                                row.Cells["LastSent"].Value = msg.LastSent.ToString("G");
                                 break;
                             }
                         }
                     }));
                 }
             }
-            // Writes back from the grid, so unsaved edits in the grid are persisted by every tick
-            // as well.
-            SavewithoutMessageBox();
+            // Writes back from the grid on the UI thread, so unsaved edits in the grid are
+            // persisted by every tick as well.
+            Invoke(new MethodInvoker(SavewithoutMessageBox));
         }
     }
 }

@@ -86,7 +86,12 @@ namespace App
                     // A file holding JSON null also falls back to an empty list.
                     events = JsonSerializer.Deserialize<List<StreamEvent>>(json) ?? new();
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    // The unreadable file is kept aside, so the next save does not destroy it.
+                    File.Copy(SaveFile, SaveFile + ".bak", true);
+                    MessageBox.Show($"Events konnten nicht geladen werden:\n{ex.Message}\nDie Datei wurde als {SaveFile}.bak gesichert.", "Fehler", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                }
             }
             UpdateEventList();
         }
@@ -163,7 +168,7 @@ namespace App
 
         private void OpenEditor(StreamEvent existing)
         {
-            var editor = new EventEditorForm(existing);
+            using var editor = new EventEditorForm(existing);
             // Only OK changes anything. Cancel leaves both the list and the file untouched.
             if (editor.ShowDialog() == DialogResult.OK)
             {

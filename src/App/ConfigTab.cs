@@ -71,7 +71,7 @@ namespace App
             Button btnBrowseChrome = new Button { Text = "Durchsuchen", Top = 130, Left = 400, Width = 90 };
             btnBrowseChrome.Click += (s, e) =>
             {
-                OpenFileDialog ofd = new OpenFileDialog();
+                using OpenFileDialog ofd = new OpenFileDialog();
                 ofd.Filter = "Chrome (*.exe)|chrome.exe";
                 if (ofd.ShowDialog() == DialogResult.OK)
                     txtChromePath.Text = ofd.FileName;
@@ -245,9 +245,8 @@ namespace App
 
                     streamerlogin = await API.TwitchApi.GetLoginFromToken(streamertoken);
 
-                    // The handler is created once and reused, but it is added to OnMessageReceived
-                    // on every start and never removed on stop, so each start after a stop adds it
-                    // again.
+                    // The handler is created once and reused; it is added to OnMessageReceived on
+                    // every start and removed again when the bot stops or its start fails.
                     messageHandler ??= async (username, message, channel) =>
                     {
                         string response = await CommandHandler.HandleCommandAsync(username, message, channel, bottoken, currentConfig.BotClientId, currentConfig.StreamerClientId, streamertoken);
@@ -285,8 +284,9 @@ namespace App
                             MessageBoxIcon.Error
                         );
 
-                        // Returning here leaves chat connected and the handler attached while the
-                        // bot state stays offline.
+                        // The bot stays offline, so the chat is left again before returning.
+                        chatClient.OnMessageReceived -= messageHandler;
+                        chatClient.Disconnect();
                         return;
                     }
 
@@ -301,8 +301,11 @@ namespace App
                 }
                 else
                 {
-                    // Stopping only stops the overlay server and resets the UI state; the chat
-                    // client connection and the Spotify status updates are not touched here.
+                    // Stopping leaves the chat, detaches the handler, ends the Spotify status
+                    // updates and the overlay server, and resets the UI state.
+                    chatClient.OnMessageReceived -= messageHandler;
+                    chatClient.Disconnect();
+                    SpotifyHandler.StopStatusUpdates();
                     _overlayServer?.Stop();
                     _overlayServer = null;
                     SetBotState(false);

@@ -125,9 +125,9 @@ private AppConfig currentConfig = Core.ConfigManager.Load();
             Text = "Requeste Songs in Playlist speichern:",
             Left = 250, Top = 40, Width = 250
         };
-        // Playlists are fetched only when the box is ticked. Selecting index 0 raises
-        // SelectedIndexChanged, which saves that playlist id before SaveToPlaylist itself is saved
-        // below.
+        // Playlists are fetched only when the box is ticked. The remembered playlist is selected
+        // again, else the first one; selecting raises SelectedIndexChanged, which saves that
+        // playlist id before SaveToPlaylist itself is saved below.
         chkSaveInPlaylist.CheckedChanged += async (s, e) =>
         {
             cmbPlaylist.Enabled = chkSaveInPlaylist.Checked;
@@ -137,7 +137,8 @@ private AppConfig currentConfig = Core.ConfigManager.Load();
                 cmbPlaylist.Items.Clear();
                 foreach (var pl in playlists)
                     cmbPlaylist.Items.Add(pl);
-                if (cmbPlaylist.Items.Count > 0) cmbPlaylist.SelectedIndex = 0;
+                if (cmbPlaylist.Items.Count > 0)
+                    cmbPlaylist.SelectedIndex = Math.Max(0, playlists.FindIndex(pl => pl.Id == currentConfig.LetzteSpotifyPlaylistId));
             }
             currentConfig.SaveToPlaylist = chkSaveInPlaylist.Checked;
             Core.ConfigManager.Save(currentConfig);

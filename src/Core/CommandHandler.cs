@@ -53,15 +53,13 @@ namespace Core
                 try
                 {
                     viewerQueueTab.AddViewerFromChat(username);
+                    // The confirmation follows only a successful add.
+                    chatClient.SendChatMessage(channel, $"@{username} ✔ du wurdest der Queue geaddet.");
                 }
                 catch (Exception ex)
                 {
                     chatClient.SendChatMessage(channel, $"⚠ Fehler: {ex.Message}");
                 }
-
-                // The confirmation is sent even when adding throws, so the user gets an error and
-                // a success message.
-                chatClient.SendChatMessage(channel, $"@{username} ✔ du wurdest der Queue geaddet.");
             }
 
             // --- !out: Aus Queue entfernen ---

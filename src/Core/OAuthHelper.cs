@@ -40,11 +40,10 @@ namespace Core
                 string hashPageContent = @"
 <html><body>
 <script>
-    if (window.location.hash) {
-        const query = window.location.hash.substring(1);
-        const newUrl = window.location.pathname + '?' + query;
-        window.location.replace(newUrl);
-    }
+    // Without a hash the reply, e.g. a denied login, is already in the query and goes on as is.
+    const query = window.location.hash ? window.location.hash.substring(1) : window.location.search.substring(1);
+    const newUrl = window.location.pathname + '?' + query;
+    window.location.replace(newUrl);
 </script>
 Bitte warten...
 </body></html>";
@@ -52,8 +51,8 @@ Bitte warten...
                 var buffer = Encoding.UTF8.GetBytes(hashPageContent);
                 response.ContentLength64 = buffer.Length;
                 await response.OutputStream.WriteAsync(buffer, 0, buffer.Length);
-                // Page rewrites the fragment into a query and reloads, producing the second
-                // request read next.
+                // Page rewrites the fragment into a query, or keeps the query, and reloads,
+                // producing the second request read next.
                 response.OutputStream.Close();
 
                 // Schritt 2: Jetzt den neuen Request mit Query-String abfangen
@@ -73,6 +72,8 @@ Bitte warten...
                 // mismatch.
                 if (!string.Equals(state, returnedState, StringComparison.Ordinal))
                     throw new Exception("Ungültiger State im OAuth Flow.");
+                if (string.IsNullOrEmpty(token))
+                    throw new Exception(query2["error_description"] ?? "Kein Token im OAuth Flow.");
 
                 return token;
             }
@@ -108,9 +109,9 @@ Bitte warten...
 
             OpenBrowser(authUrl);
 
-            var listener = new HttpListener();
+            // Disposed when the method ends, so a throw before Stop still frees the port.
+            using var listener = new HttpListener();
             listener.Prefixes.Add(redirectUri);
-            // No try/finally here: if anything throws before Stop, the listener keeps the port.
             listener.Start();
 
             var context = await listener.GetContextAsync();

@@ -33,7 +33,7 @@ namespace Core
             if (!resp.IsSuccessStatusCode) return null;
 
             var json = await resp.Content.ReadAsStringAsync();
-            var doc = JsonDocument.Parse(json);
+            using var doc = JsonDocument.Parse(json);
             // GetProperty throws KeyNotFoundException if the response lacks tracks or items, so
             // callers must handle exceptions as well as null.
             var items = doc.RootElement.GetProperty("tracks").GetProperty("items");

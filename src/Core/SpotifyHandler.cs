@@ -134,6 +134,13 @@ namespace Core
             }, null, 0, 60000);
         }
 
+        // Ends the checks when the bot stops; StartStatusUpdates begins them again.
+        public static void StopStatusUpdates()
+        {
+            refreshTimer?.Dispose();
+            refreshTimer = null;
+        }
+
         /// <summary>
         /// Calls the Web API with the current token; throws on an error status, returns an
         /// undefined element for an empty answer.

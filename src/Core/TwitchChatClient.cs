@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Core
@@ -30,6 +31,7 @@ namespace Core
         public event Func<string, string, string, Task> OnMessageReceived;
         private ChatTab chatTab;
         private bool _isReceiving;
+        private CancellationTokenSource _stop = new();
 
         /// <summary>
         /// Stores the credentials so ReconnectAsync can call this again with the same values;
@@ -65,7 +67,8 @@ namespace Core
                     // send also writes to it.
                     await SendChatMessage(streamerLogin, "TwitchBotPro 🖤 Online!");
                     _isReceiving = true;
-                    _ = Task.Run(ReceiveLoop);
+                    var stop = _stop.Token;
+                    _ = Task.Run(() => ReceiveLoop(stop));
                 }
             }
 
@@ -88,16 +91,29 @@ namespace Core
             }
         }
 
-        // 🔁 Loop mit Reconnect
-        private async Task ReceiveLoop()
+        /// <summary>
+        /// Leaves the chat and ends the receive loop with its reconnects; ConnectAsync joins again
+        /// with a new greeting and loop.
+        /// </summary>
+        public void Disconnect()
         {
-            // Runs for the life of the client: each pass reads until the connection ends, then
-            // waits and reconnects.
-            while (true)
+            _stop.Cancel();
+            _stop = new CancellationTokenSource();
+            _isReceiving = false;
+            writer = null;
+            client?.Close();
+        }
+
+        // 🔁 Loop mit Reconnect
+        private async Task ReceiveLoop(CancellationToken stop)
+        {
+            // Runs until Disconnect: each pass reads until the connection ends, then waits and
+            // reconnects.
+            while (!stop.IsCancellationRequested)
             {
                 try
                 {
-                    while (client?.Connected ?? false)
+                    while (!stop.IsCancellationRequested && (client?.Connected ?? false))
                     {
                         string? line = await reader.ReadLineAsync();
                         // ReadLineAsync returns null when the server closes the stream, so the
@@ -144,12 +160,14 @@ namespace Core
                     Console.WriteLine($"Fehler in ReceiveLoop: {ex.Message}");
                 }
 
+                if (stop.IsCancellationRequested) break;
                 // Versuche Reconnect
                 Console.WriteLine("Versuche Reconnect in 5 Sekunden...");
                 // Together with the delay in ReconnectAsync, each reconnect attempt waits about 10
                 // seconds.
                 await Task.Delay(5000);
-                await ReconnectAsync();
+                if (!stop.IsCancellationRequested)
+                    await ReconnectAsync(stop);
             }
         }
 
@@ -158,7 +176,7 @@ namespace Core
             this.chatTab = chatTab;
         }
 
-        private async Task ReconnectAsync()
+        private async Task ReconnectAsync(CancellationToken stop)
         {
             try
             {
@@ -167,6 +185,7 @@ namespace Core
                 client?.Close();
                 Console.WriteLine("Warte 5 Sekunden vor Reconnect...");
                 await Task.Delay(5000);
+                if (stop.IsCancellationRequested) return;
                 await ConnectAsync(accessToken, botLogin, streamerLogin);
                 Console.WriteLine("Reconnect erfolgreich.");
             }

@@ -47,20 +47,21 @@ namespace Core
                 bool isVip = false;
                 bool isSub = false;
                 bool isFollower = false;
+                bool failed = false;
 
-                // Each check fails on its own; an error counts as "not in that role" and is cached
-                // like a normal result.
+                // Each check fails on its own; an error counts as "not in that role" for this
+                // call, and the result is then not cached, so the next call asks again.
                 try { isMod = await TwitchApi.IsModerator(broadcasterId, userId, accessToken, clientId); }
-                catch (Exception e) { Console.WriteLine("❌ IsMod-Fehler: " + e.Message); }
+                catch (Exception e) { failed = true; Console.WriteLine("❌ IsMod-Fehler: " + e.Message); }
 
                 try { isVip = await TwitchApi.IsVip(broadcasterId, userId, accessToken, clientId); }
-                catch (Exception e) { Console.WriteLine("❌ IsVip-Fehler: " + e.Message); }
+                catch (Exception e) { failed = true; Console.WriteLine("❌ IsVip-Fehler: " + e.Message); }
 
                 try { isSub = await TwitchApi.IsSubscriber(broadcasterId, userId, accessToken, clientId); }
-                catch (Exception e) { Console.WriteLine("❌ IsSub-Fehler: " + e.Message); }
+                catch (Exception e) { failed = true; Console.WriteLine("❌ IsSub-Fehler: " + e.Message); }
 
                 try { isFollower = await TwitchApi.IsFollower(broadcasterId, userId, accessToken, clientId); }
-                catch (Exception e) { Console.WriteLine("❌ IsFollower-Fehler: " + e.Message); }
+                catch (Exception e) { failed = true; Console.WriteLine("❌ IsFollower-Fehler: " + e.Message); }
 
                 // Level bestimmen – Reihenfolge von niedrig nach hoch
                 var result = UserLevel.Everyone;
@@ -70,7 +71,8 @@ namespace Core
                 if (isVip) result = UserLevel.VIP;
                 if (isMod) result = UserLevel.Moderator;
                 cacheKey = broadcasterLogin.ToLower() + ":" + username.ToLower();
-                _userLevelCache[cacheKey] = result;
+                if (!failed)
+                    _userLevelCache[cacheKey] = result;
 
                 return result;
             }

@@ -334,9 +334,9 @@ namespace TwitchBotPro
 
         private void UpdateUpOutput()
         {
-            int days = elapsedTime.Days;
-            // Without days, hours are total hours, so 1 day 2 hours shows as 26. With days, hours
-            // are 0–23.
+            // Without days, hours are total hours and days stay 0, so 1 day 2 hours shows as
+            // 00:26. With days, hours are 0–23.
+            int days = cbUseDays.Checked ? elapsedTime.Days : 0;
             int hours = cbUseDays.Checked ? elapsedTime.Hours : (int)elapsedTime.TotalHours;
             int minutes = elapsedTime.Minutes;
             int seconds = elapsedTime.Seconds;
@@ -360,17 +360,18 @@ namespace TwitchBotPro
 
         /// <summary>
         /// Always two digits, whatever the double-digit checkbox says. That checkbox only affects
-        /// the countdown.
+        /// the countdown. $h counts total hours unless the format shows $d; $hh is always 0–23.
+        /// Each two-letter token goes before its single-letter prefix, which would take it.
         /// </summary>
         private string FormatTimeSpanUp(TimeSpan time, string format)
         {
             return format.Replace("$d", time.Days.ToString("00"))
-                         .Replace("$h", ((int)time.TotalHours).ToString("00"))
                          .Replace("$hh", time.Hours.ToString("00"))
-                         .Replace("$m", time.Minutes.ToString("00"))
+                         .Replace("$h", (format.Contains("$d") ? time.Hours : (int)time.TotalHours).ToString("00"))
                          .Replace("$mm", time.Minutes.ToString("00"))
-                         .Replace("$s", time.Seconds.ToString("00"))
-                         .Replace("$ss", time.Seconds.ToString("00"));
+                         .Replace("$m", time.Minutes.ToString("00"))
+                         .Replace("$ss", time.Seconds.ToString("00"))
+                         .Replace("$s", time.Seconds.ToString("00"));
         }
     }
 }

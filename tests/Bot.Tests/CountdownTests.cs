@@ -26,5 +26,22 @@ namespace Bot.Tests
             tab.Controls.OfType<GroupBox>().Last().Controls.OfType<Button>().Single(b => b.Text == "Start").PerformClick();
             Assert.Equal("01:30:00", Output("chrono_up_output.txt"));
         }
+
+        [Fact]
+        public void ClockUpOverADayRestartsFromTheShownTimeAndCountsTheDayOnce()
+        {
+            using var tab = new CountdownTab();
+            var up = tab.Controls.OfType<GroupBox>().Last().Controls.OfType<Button>().ToList();
+            void Click(string text) => up.Single(b => b.Text == text).PerformClick();
+            tab.txtDays.Text = "01";
+            tab.txtHours.Text = "02";
+            Click("Start");
+            Click("Stop");
+            Click("Start");
+            Assert.Equal("26:00:00", Output("chrono_up_output.txt"));
+
+            tab.cmbPreFormat.SelectedItem = "$d days $h:$m:$s";
+            Assert.Equal("01 days 02:00:00", Output("chrono_up_output.txt"));
+        }
     }
 }

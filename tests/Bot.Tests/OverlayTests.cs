@@ -17,7 +17,7 @@ namespace Bot.Tests
             BingoManager.Toggle(1);
             using var server = new HttpOverlayServer(7071);
             server.Start();
-            using var client = new HttpClient { BaseAddress = new System.Uri("http://127.0.0.1:7071") };
+            using var client = new HttpClient { BaseAddress = new System.Uri("http://127.0.0.1:7071"), Timeout = System.TimeSpan.FromSeconds(10) };
 
             Assert.Contains("/nowplaying", await client.GetStringAsync("/overlay"));
             Assert.Contains("/bingo-state", await client.GetStringAsync("/Bingo/"));
@@ -34,6 +34,11 @@ namespace Bot.Tests
             Assert.Equal("FREE", cells[4].GetProperty("text").GetString());
             Assert.True(cells[1].GetProperty("check").GetBoolean());
             Assert.False(cells[0].GetProperty("check").GetBoolean());
+
+            // The bot stops and starts the same server again.
+            server.Stop();
+            server.Start();
+            Assert.Contains("/nowplaying", await client.GetStringAsync("/overlay"));
         }
     }
 }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using App;
 using Core;
 using Xunit;
@@ -52,6 +53,21 @@ namespace Bot.Tests
             StandIns.WriteConfig(new Dictionary<string, object> { ["SrMinUserlevel"] = "Subscriber" });
             Assert.Equal("❌ Du darfst keine Songs requesten.", await Say("follower1", "!sr Rainy Day"));
             StandIns.WriteConfig(new Dictionary<string, object>());
+        }
+
+        [Fact]
+        public void SavingToPlaylistsKeepsTheRememberedOne()
+        {
+            StandIns.WriteConfig(new Dictionary<string, object> { ["LetzteSpotifyPlaylistId"] = "5pLaYlIsTcHiLl0000002" });
+            using var ui = new Ui();
+            using var tab = new SpotifyTab();
+            tab.Controls.OfType<CheckBox>().Single(c => c.Text.StartsWith("Requeste")).Checked = true;
+            ui.Until(() => ConfigManager.Load().SaveToPlaylist);
+            var playlist = ConfigManager.Load().LetzteSpotifyPlaylistId;
+            StandIns.WriteConfig(new Dictionary<string, object>());
+
+            Assert.Equal("Chill", tab.Controls.OfType<ComboBox>().First().SelectedItem.ToString());
+            Assert.Equal("5pLaYlIsTcHiLl0000002", playlist);
         }
 
         [Fact]

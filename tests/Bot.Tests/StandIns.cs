@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
@@ -78,6 +80,34 @@ namespace Bot.Tests
         {
             foreach (var server in servers.Where(s => !s.HasExited)) server.Kill();
         }
+    }
+
+    /// <summary>
+    /// A viewer in the stand-in chat's channel; what the channel says is collected in the background.
+    /// </summary>
+    public sealed class Viewer : IDisposable
+    {
+        private readonly TcpClient client = new("127.0.0.1", 6667);
+        private readonly StreamWriter writer;
+        public ConcurrentQueue<string> Heard { get; } = new();
+
+        public Viewer(string nick)
+        {
+            var reader = new StreamReader(client.GetStream(), Encoding.UTF8);
+            writer = new StreamWriter(client.GetStream()) { NewLine = "\r\n", AutoFlush = true };
+            writer.WriteLine($"NICK {nick}\r\nJOIN #streamer");
+            while (!reader.ReadLine().Contains(" JOIN ")) { }
+            Task.Run(async () =>
+            {
+                for (string line; (line = await reader.ReadLineAsync()) != null;) Heard.Enqueue(line);
+            });
+        }
+
+        public int Count(string text) => Heard.Count(line => line.Contains(text));
+
+        public void Say(string text) => writer.WriteLine("PRIVMSG #streamer :" + text);
+
+        public void Dispose() => client.Dispose();
     }
 
     [CollectionDefinition("stand-ins")]
