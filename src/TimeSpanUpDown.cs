@@ -266,8 +266,7 @@ public class TimeSpanUpDown : UserControl
 
     private void UpdateText()
     {
-        string formatted = $"{parts[0]:00}:{parts[1]:00}:{parts[2]:00}:{parts[3]:00}";
-        txtBox.Text = formatted;
+        txtBox.Text = $"{parts[0]:00}:{parts[1]:00}:{parts[2]:00}:{parts[3]:00}";
         // Assigning Text drops the selection, so the active block is selected again.
         SelectBlock(currentBlock);
     }

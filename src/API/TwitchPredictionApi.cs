@@ -70,9 +70,7 @@ namespace API
             }
             // Only the first entry of the "data" array is read. Its outcomes array carries the ids
             // needed later to resolve.
-            var jsonResult = JsonDocument.Parse(responseBody).RootElement;
-            var dataArray = jsonResult.GetProperty("data");
-            var dataObj = dataArray[0];
+            var dataObj = JsonDocument.Parse(responseBody).RootElement.GetProperty("data")[0];
             var predictionId = dataObj.GetProperty("id").GetString();
             var outcomesElem = dataObj.GetProperty("outcomes");
             

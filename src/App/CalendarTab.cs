@@ -40,7 +40,7 @@ namespace App
         {
             chatClient = ChatClient;
             Channel = Streamerlogin;
-            EventReminderSystem sistem = new EventReminderSystem(events, (message) =>
+            new EventReminderSystem(events, (message) =>
             {
                 chatClient.SendChatMessage(Channel ,message);
             });

@@ -10,11 +10,9 @@ namespace App
         private TextBox txtSend;
         private Button btnSend;
         private TwitchChatClient chatClient;
-        private ConfigTab configtab;
 
         public ChatTab(ConfigTab configTab)
         {
-            configtab = configTab;
             // ConfigTab must have its chatClient set before this tab is built.
             chatClient = configTab.chatClient;
             InitializeUI();
@@ -58,7 +56,6 @@ namespace App
 
             btnSend.Click += async (s, e) =>
             {
-                string channel = configtab.botlogin;
                 string msg = txtSend.Text.Trim();
                 if (!string.IsNullOrEmpty(msg))
                 {
@@ -71,7 +68,6 @@ namespace App
 
             txtSend.KeyDown += async (s, e) =>
             {
-                string channel = configtab.botlogin;
                 string msg = txtSend.Text.Trim();
                 if (e.KeyCode == Keys.Enter)
                 {

@@ -101,8 +101,7 @@ private AppConfig currentConfig = Core.ConfigManager.Load();
                 currentConfig.SrEnabled = chkEnableSr.Checked;
                 Core.ConfigManager.Save(currentConfig);
             };
-                ComboBox cmbPlaylist;
-            cmbPlaylist = new ComboBox
+            ComboBox cmbPlaylist = new ComboBox
             {
                 Left = 500,
                 Top = 38,
@@ -119,8 +118,7 @@ private AppConfig currentConfig = Core.ConfigManager.Load();
                     Core.ConfigManager.Save(currentConfig);
                 }
             }; 
-             CheckBox chkSaveInPlaylist;
-                    chkSaveInPlaylist = new CheckBox
+             CheckBox chkSaveInPlaylist = new CheckBox
         {
             Text = "Requeste Songs in Playlist speichern:",
             Left = 250, Top = 40, Width = 250
@@ -268,9 +266,7 @@ btnExcludeUser.Click += (s, e) =>
 
 
 
-            System.Windows.Forms.Timer queueUpdater;
-queueUpdater = new System.Windows.Forms.Timer();
-queueUpdater.Interval = 5000; // alle 5 Sekunden
+System.Windows.Forms.Timer queueUpdater = new System.Windows.Forms.Timer { Interval = 5000 }; // alle 5 Sekunden
 // Runs on the UI thread every 5 s. Refresh redraws the grid, so status changes made by the handler
 // become visible even without list change events.
 queueUpdater.Tick += async (s, e) =>

@@ -8,7 +8,6 @@ namespace Core
 {
     public static class UserLevelService
     {
-        private static string cacheKey;
         /// <summary>
         /// Bestimmt das Nutzerlevel eines Users relativ zum Broadcaster,
         /// inkl. VIP, Mod, Sub, Follower, Everyone, Streamer.
@@ -70,7 +69,6 @@ namespace Core
                 if (isSub) result = UserLevel.Subscriber;
                 if (isVip) result = UserLevel.VIP;
                 if (isMod) result = UserLevel.Moderator;
-                cacheKey = broadcasterLogin.ToLower() + ":" + username.ToLower();
                 if (!failed)
                     _userLevelCache[cacheKey] = result;
 

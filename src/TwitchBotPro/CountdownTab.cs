@@ -116,8 +116,7 @@ namespace TwitchBotPro
                 remainingTimeDown = timeSpanPicker.Value; // Get value from TimeSpan picker
                 // A zero or negative start value leaves the buttons, file and timer untouched.
                 if (remainingTimeDown.TotalSeconds <= 0) return;
-                string fileName = "chrono_down_output.txt";
-                outputFilePathDown = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, fileName);
+                outputFilePathDown = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "chrono_down_output.txt");
                 txtFilePathDown.Text = outputFilePathDown;
                 btnStopDown.Enabled = true;
                 btnStartDown.Enabled = false;
@@ -186,8 +185,8 @@ namespace TwitchBotPro
             txtFilePathUp = new TextBox { Location = new Point(400, 100), Width = 350, Text = "Datei Pfad", ReadOnly = true };
             btnCopyFilePathUp = new Button { Text = "Copy File Path", Location = new Point(400, 130), Width = 350 };
 
-            var btnStartUp = new Button { Text = "Start", Location = new Point(110, 130), Width = 100 };
-            var btnStopUp = new Button { Text = "Stop", Location = new Point(210, 130), Width = 100, Enabled = false };
+            btnStartUp = new Button { Text = "Start", Location = new Point(110, 130), Width = 100 };
+            btnStopUp = new Button { Text = "Stop", Location = new Point(210, 130), Width = 100, Enabled = false };
 
             cbUseDays = new CheckBox { Text = "Use days instead of total hours", Location = new Point(400, 20), AutoSize = true };
             cbUseCustomFormat = new CheckBox { Text = "Use custom format", Location = new Point(400, 40), AutoSize = true };
