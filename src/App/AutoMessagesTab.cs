@@ -121,7 +121,7 @@ namespace App
             File.WriteAllText("automessages.json", JsonSerializer.Serialize(messages));
             MessageBox.Show("Auto Messages gespeichert!", "Info", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
-        private void SavewithoutMessageBox()
+        private void SaveWithoutMessageBox()
         {
             messages.Clear();
             foreach (DataGridViewRow row in dgvMessages.Rows)
@@ -186,7 +186,7 @@ namespace App
             }
             // Writes back from the grid on the UI thread, so unsaved edits in the grid are
             // persisted by every tick as well.
-            Invoke(new MethodInvoker(SavewithoutMessageBox));
+            Invoke(new MethodInvoker(SaveWithoutMessageBox));
         }
     }
 }

@@ -22,7 +22,7 @@ namespace App
 
         private List<StreamEvent> events = new();
         TwitchChatClient chatClient;
-        private string Channel;
+        private string channel;
         public CalendarTab()
         {
             InitializeUI();
@@ -36,13 +36,13 @@ namespace App
         /// Call after the constructor so the reminder system gets the list already loaded from
         /// file. Edits and deletions change that same list object in place.
         /// </summary>
-        public void Init(TwitchChatClient ChatClient, string Streamerlogin)
+        public void Init(TwitchChatClient client, string targetChannel)
         {
-            chatClient = ChatClient;
-            Channel = Streamerlogin;
+            chatClient = client;
+            channel = targetChannel;
             new EventReminderSystem(events, (message) =>
             {
-                chatClient.SendChatMessage(Channel ,message);
+                chatClient.SendChatMessage(channel ,message);
             });
         }
 

@@ -86,7 +86,7 @@ namespace App
             Controls.Add(btnSend);
 
             // Called last, once txtChatLog exists to receive lines.
-            chatClient.recieveChatTab(this);
+            chatClient.SetChatTab(this);
 
         }
 

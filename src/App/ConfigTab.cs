@@ -179,7 +179,7 @@ namespace App
             {
                 if (!botIsOnline)
                 {
-                    var scopes = new[]
+                    var botScopes = new[]
                     {
                         "chat:read",
                         "chat:edit",
@@ -189,15 +189,15 @@ namespace App
                     };
                     // A single element holding space-separated scopes, unlike the bot list above;
                     // it is passed as-is to the streamer OAuth flow.
-                    var scopesArray = new[]
+                    var streamerScopes = new[]
                     {
                         "chat:read chat:edit channel:read:subscriptions channel:manage:vips moderator:read:followers channel:manage:predictions channel:read:redemptions channel:manage:moderators"
                     };
 
-                    // Only the short scopes list feeds the bot authorize URL here and the bot
-                    // OAuth flow below, so both request the same scopes; scopesArray is used only
+                    // Only the short botScopes list feeds the bot authorize URL here and the bot
+                    // OAuth flow below, so both request the same scopes; streamerScopes is used only
                     // for the streamer login.
-                    string scopeString = string.Join(" ", scopes);
+                    string scopeString = string.Join(" ", botScopes);
                     // The redirect URI must match the one given to the bot OAuth flow below, port
                     // 8889, or the token never reaches the local listener. force_verify makes the
                     // login prompt appear even when a session already exists.
@@ -227,7 +227,7 @@ namespace App
                     // redirects cannot collide.
                     bottoken = await OAuthHelper.PerformOAuthFlowAsync(
                     currentConfig.BotClientId,
-                    scopes,
+                    botScopes,
                         redirect: "http://localhost:8889/web/"   // GLEICHER Port wie im Chrome-Link!
                     );
 
@@ -237,7 +237,7 @@ namespace App
                     botlogin = await API.TwitchApi.GetLoginFromToken(bottoken);
                     streamertoken = await OAuthHelper.PerformOAuthFlowAsync(
                        currentConfig.StreamerClientId,
-                        scopesArray,
+                        streamerScopes,
                        redirect: "http://localhost:8888/web/",
                        authorizeUrl: "https://id.twitch.tv/oauth2/authorize",
                         forceVerify: true

@@ -18,11 +18,11 @@ namespace Core
         public static string channel;
         public static ViewerQueueTab viewerQueueTab;
 
-        public static void Init(TwitchChatClient client, string targetChannel, ViewerQueueTab ViewerQueueTab)
+        public static void Init(TwitchChatClient client, string targetChannel, ViewerQueueTab queueTab)
         {
             chatClient = client;
             channel = targetChannel;
-            viewerQueueTab = ViewerQueueTab;
+            viewerQueueTab = queueTab;
         }
         
         /// <summary>

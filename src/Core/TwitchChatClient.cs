@@ -63,7 +63,7 @@ namespace Core
                 // receive loop are skipped.
                 if (!_isReceiving)
                 {
-                    // chatTab must be set through recieveChatTab before connecting, because this
+                    // chatTab must be set through SetChatTab before connecting, because this
                     // send also writes to it.
                     await SendChatMessage(streamerLogin, "TwitchBotPro 🖤 Online!");
                     _isReceiving = true;
@@ -171,7 +171,7 @@ namespace Core
             }
         }
 
-        public void recieveChatTab(ChatTab chatTab)
+        public void SetChatTab(ChatTab chatTab)
         {
             this.chatTab = chatTab;
         }
