@@ -206,7 +206,7 @@ tick(); setInterval(tick, 5000); progressLoop();
     }
   }
 
-  // <-- WICHTIG: unterstützt sowohl {items[],done[]} als auch {cells:[{text,check}], rows, cols}
+  // unterstützt sowohl {items[],done[]} als auch {cells:[{text,check}], rows, cols}
   function render(state){
     if(!state) state = {};
     const cols = state.cols || 5;

@@ -51,10 +51,8 @@ namespace API
 
             var content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
             
-            // Set Headers directly for this request
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
             
-            // Explicitly handle Client-Id
             client.DefaultRequestHeaders.Remove("Client-Id");
             // This header takes its value from the loaded config, not from the clientId argument.
             client.DefaultRequestHeaders.Add("Client-Id", currentConfig.StreamerClientId);
@@ -127,7 +125,6 @@ namespace API
             
             var content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
             
-            // Set Headers directly
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
             client.DefaultRequestHeaders.Remove("Client-Id");
             client.DefaultRequestHeaders.Add("Client-Id", clientId); // Use the passed clientId
@@ -167,9 +164,9 @@ namespace API
          /// Builds a PATCH request by hand and sends it through the given client, so the client's
          /// default headers apply.
          /// </summary>
-         public static async System.Threading.Tasks.Task<System.Net.Http.HttpResponseMessage> PatchAsync(this System.Net.Http.HttpClient client, string requestUri, System.Net.Http.HttpContent content)
+         public static async Task<HttpResponseMessage> PatchAsync(this HttpClient client, string requestUri, HttpContent content)
          {
-             var requestMessage = new System.Net.Http.HttpRequestMessage(new System.Net.Http.HttpMethod("PATCH"), requestUri)
+             var requestMessage = new HttpRequestMessage(new HttpMethod("PATCH"), requestUri)
              {
                  Content = content
              };

@@ -92,7 +92,7 @@ namespace App
             // grid until Publish.
             nudRows.ValueChanged += (_,__) => BuildButtonsFromText(resetChecks: false);
             nudCols.ValueChanged += (_,__) => BuildButtonsFromText(resetChecks: false);
-            // ---- Template UI Row (anhängen) ----
+            // ---- Template UI Row ----
             var lblTemplate = new Label { Text = "Template:", Left = 10, Top = 480, Width = 70 };
             cmbTemplates = new ComboBox { Left = 80, Top = 476, Width = 220, DropDownStyle = ComboBoxStyle.DropDownList };
             txtTemplateName = new TextBox { Left = 310, Top = 476, Width = 180 };

@@ -114,7 +114,7 @@ namespace App
                 currentConfig.SpotifyClientId = txtSpotifyID.Text;
                 currentConfig.SpotifyClientSecret = txtSpotifySecret.Text;
                 currentConfig.ChromePath = txtChromePath.Text;
-                currentConfig.UseIncognito = chkIncognito.Checked; // ✅ Inkognito
+                currentConfig.UseIncognito = chkIncognito.Checked;
                 currentConfig.AutoConnectSpotify = chkSpotifyConnect.Checked;
                 currentConfig.AutoConnectBot = chkBotConnect.Checked;
 
@@ -346,7 +346,7 @@ namespace App
             txtSpotifyID.Text = currentConfig.SpotifyClientId;
             txtSpotifySecret.Text = currentConfig.SpotifyClientSecret;
             txtChromePath.Text = currentConfig.ChromePath;
-            chkIncognito.Checked = currentConfig.UseIncognito; // ✅ Inkognito
+            chkIncognito.Checked = currentConfig.UseIncognito;
             chkSpotifyConnect.Checked = currentConfig.AutoConnectSpotify;
             chkBotConnect.Checked = currentConfig.AutoConnectBot;
         }

@@ -117,8 +117,8 @@ namespace App
                 if (responses.Count > 3) txtAnswer4.Text = responses.ElementAtOrDefault(3);
                 if (responses.Count > 4) txtAnswer5.Text = responses.ElementAtOrDefault(4);
 
-                // Points are loaded even if additional votes are off; line 109 then disables the
-                // box so the value is visible but not editable.
+                // Points are loaded even if additional votes are off; the end of the constructor
+                // then disables the box so the value is visible but not editable.
                 txtPointsPerVote.Text = existing.PointsPerVote.ToString();
                 chkAllowVotes.Checked = existing.AllowAdditionalVotes;
                 // A duration not in the list maps to "1m", so opening and saving a template with,

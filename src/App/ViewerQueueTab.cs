@@ -99,7 +99,7 @@ namespace App
             Controls.Add(btnReset); Controls.Add(btnAddViewer);
             Controls.Add(btnExport); Controls.Add(btnResetGamesPlayed);
             Controls.Add(lblCurrentViewer); Controls.Add(lblQueueCount);
-            Controls.Add(chkQueueEnabled); // <-- CheckBox anzeigen
+            Controls.Add(chkQueueEnabled);
             this.lblQueueInstructions = new Label
             {
                 Text = "Schreibe !in oder !out im Chat, um dich in die Queue ein- oder auszutragen.",

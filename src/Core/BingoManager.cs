@@ -72,7 +72,7 @@ namespace Core
             {
                 // With odd sizes the integer half is the centre in row-major order, for example
                 // 5x5 gives 25 / 2 = 12, which is row 2, column 2.
-                int mid = (rows * cols) / 2;
+                int mid = total / 2;
                 // Only an empty centre becomes "FREE"; a text already there is kept.
                 list[mid] = string.IsNullOrWhiteSpace(list[mid]) ? "FREE" : list[mid];
             }

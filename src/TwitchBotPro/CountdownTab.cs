@@ -97,7 +97,6 @@ namespace TwitchBotPro
             cbDoubleDigits = new CheckBox { Text = "Use double digits", Location = new Point(400, 20), AutoSize = true };
             cbRemoveZero = new CheckBox { Text = "Remove timespan equal to zero", Location = new Point(400, 40), AutoSize = true };
 
-            // Use a Start button with equal width to Stop (enabled by default)
             btnStartDown = new Button { Text = "Start", Location = new Point(110, 130), Width = 100 };
             btnStopDown = new Button { Text = "Stop", Location = new Point(210, 130), Width = 100, Enabled = false };
 	
