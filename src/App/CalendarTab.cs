@@ -23,6 +23,7 @@ namespace App
         private List<StreamEvent> events = new();
         TwitchChatClient chatClient;
         private string channel;
+        private EventReminderSystem reminderSystem;
         public CalendarTab()
         {
             InitializeUI();
@@ -40,7 +41,10 @@ namespace App
         {
             chatClient = client;
             channel = targetChannel;
-            new EventReminderSystem(events, (message) =>
+            // Each bot start calls this again; the system of the earlier start stops, so every
+            // reminder is posted once.
+            reminderSystem?.Stop();
+            reminderSystem = new EventReminderSystem(events, (message) =>
             {
                 chatClient.SendChatMessage(channel ,message);
             });

@@ -105,10 +105,11 @@ namespace App
 
             // 💾 Speichern Button
             Button btnSave = new Button { Text = "Speichern", Top = 360, Left = 120, Width = 100 };
-            // Save copies every field into the loaded config object, so currentConfig must already
-            // be loaded, which the end of InitializeConfigUI ensures before any click can happen.
+            // Save reads the file again and sets only this tab's fields, so what other tabs saved
+            // since stays.
             btnSave.Click += (s, e) =>
             {
+                currentConfig = ConfigManager.Load();
                 currentConfig.StreamerClientId = txtStreamerID.Text;
                 currentConfig.BotClientId = txtBotID.Text;
                 currentConfig.SpotifyClientId = txtSpotifyID.Text;

@@ -98,6 +98,7 @@ private AppConfig currentConfig = Core.ConfigManager.Load();
             chkEnableSr.CheckedChanged += (s, e) =>
             {
                SrEnabled = chkEnableSr.Checked;
+                currentConfig = Core.ConfigManager.Load();
                 currentConfig.SrEnabled = chkEnableSr.Checked;
                 Core.ConfigManager.Save(currentConfig);
             };
@@ -114,6 +115,7 @@ private AppConfig currentConfig = Core.ConfigManager.Load();
             {
                 if (cmbPlaylist.SelectedItem is Core.SpotifyHandler.PlaylistItem selectedPlaylist)
                 {
+                    currentConfig = Core.ConfigManager.Load();
                     currentConfig.LetzteSpotifyPlaylistId = selectedPlaylist.Id;
                     Core.ConfigManager.Save(currentConfig);
                 }
@@ -138,6 +140,7 @@ private AppConfig currentConfig = Core.ConfigManager.Load();
                 if (cmbPlaylist.Items.Count > 0)
                     cmbPlaylist.SelectedIndex = Math.Max(0, playlists.FindIndex(pl => pl.Id == currentConfig.LetzteSpotifyPlaylistId));
             }
+            currentConfig = Core.ConfigManager.Load();
             currentConfig.SaveToPlaylist = chkSaveInPlaylist.Checked;
             Core.ConfigManager.Save(currentConfig);
         };
@@ -163,6 +166,7 @@ private AppConfig currentConfig = Core.ConfigManager.Load();
             // leaves nothing selected.
             cmbAccess.SelectedItem = currentConfig.SrMinUserlevel ?? "Everyone";
             cmbAccess.SelectedValueChanged += (s, e) => {
+                currentConfig = Core.ConfigManager.Load();
                 currentConfig.SrMinUserlevel = cmbAccess.SelectedItem.ToString(); Core.ConfigManager.Save(currentConfig); };
  
             DataGridView grid = new DataGridView

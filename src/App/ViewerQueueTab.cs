@@ -259,6 +259,7 @@ namespace App
             // This flips the flag instead of reading Checked. It only matches the checkbox because
             // both start from the same config value.
             this.QueueEnabled = !this.QueueEnabled;
+            config = Core.ConfigManager.Load();
             config.QueueEnabled = chkQueueEnabled.Checked;
             Core.ConfigManager.Save(config);
 

@@ -32,6 +32,7 @@ namespace Core
         private ChatTab chatTab;
         private bool _isReceiving;
         private CancellationTokenSource _stop = new();
+        private readonly SemaphoreSlim _sendLock = new(1, 1);
 
         /// <summary>
         /// Stores the credentials so ReconnectAsync can call this again with the same values;
@@ -85,7 +86,11 @@ namespace Core
                 // A CR or LF in the text would end the IRC line early and send the rest as a
                 // separate command, so both become spaces.
                 message = message?.Replace("\r", " ").Replace("\n", " ");
-                await writer.WriteLineAsync($"PRIVMSG #{channel} :{message}");
+                // A StreamWriter takes one write at a time, so a send that overlaps another
+                // (two reminders, a reply and an auto message) waits for it to finish.
+                await _sendLock.WaitAsync();
+                try { await writer.WriteLineAsync($"PRIVMSG #{channel} :{message}"); }
+                finally { _sendLock.Release(); }
 
                 chatTab.AppendChatLine(($"{botLogin}: {message}"));
             }

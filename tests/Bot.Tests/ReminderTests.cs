@@ -1,12 +1,16 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
+using App;
 using Core;
 using Shared;
 using Xunit;
 
 namespace Bot.Tests
 {
+    [Collection("stand-ins")]
     public class ReminderTests
     {
         [Fact]
@@ -29,6 +33,32 @@ namespace Bot.Tests
             reminders.Stop();
 
             Assert.Equal(new[] { "Morgen Stream!" }, posted);
+        }
+
+        [Fact]
+        public async Task AfterARestartOneSystemPostsEveryReminderDueAtOnce()
+        {
+            var configTab = new ConfigTab();
+            using var chatTab = new ChatTab(configTab);
+            using var calendar = new CalendarTab();
+            using var viewer = new Viewer("viewer");
+            await configTab.chatClient.ConnectAsync("token", "chatbot", "streamer");
+            var events = (List<StreamEvent>)typeof(CalendarTab).GetField("events", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(calendar);
+            events.Add(new() { DateTime = DateTime.Now, ReminderText = "Heute Koop Abend", ReminderOffsets = { 0 }, ReminderIntervalMinutes = 1 });
+            events.Add(new() { DateTime = DateTime.Now, ReminderText = "Turnier startet gleich", ReminderOffsets = { 0 }, ReminderIntervalMinutes = 1 });
+            var system = typeof(CalendarTab).GetField("reminderSystem", BindingFlags.NonPublic | BindingFlags.Instance);
+            var timer = typeof(EventReminderSystem).GetField("timer", BindingFlags.NonPublic | BindingFlags.Instance);
+
+            calendar.Init(configTab.chatClient, "streamer");
+            var first = (System.Timers.Timer)timer.GetValue(system.GetValue(calendar));
+            calendar.Init(configTab.chatClient, "streamer");
+            typeof(EventReminderSystem).GetMethod("Timer_Elapsed", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(system.GetValue(calendar), new object[] { null, null });
+            for (int i = 0; i < 30 && viewer.Count("Turnier") == 0; i++) await Task.Delay(100);
+            ((EventReminderSystem)system.GetValue(calendar)).Stop();
+            configTab.chatClient.Disconnect();
+
+            Assert.False(first.Enabled);
+            Assert.Equal(new[] { 1, 1 }, new[] { viewer.Count(":Heute Koop Abend"), viewer.Count(":Turnier startet gleich") });
         }
     }
 }
